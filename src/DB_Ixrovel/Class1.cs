@@ -1,0 +1,6 @@
+namespace ClassLibraryIxrovel
+{
+    public class PlaceholderClass
+    {
+    }
+}
