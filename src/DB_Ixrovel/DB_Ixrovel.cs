@@ -75,7 +75,7 @@ namespace ClassLibraryIxrovel
             try
             {
                 conn.Open();
-                ad.Fill(ds);
+                ad.Fill(ds, sTableName.Trim());
                 return ds.Tables[sTableName.Trim()];
             }
             catch (Exception err)
@@ -201,8 +201,7 @@ namespace ClassLibraryIxrovel
         }
         public static void Colse_Conn()
         {
-         
-         
+            SqlConnection.ClearAllPools();
         }
         public static String FetFirstCol(string sSql)
         {
@@ -268,6 +267,8 @@ namespace ClassLibraryIxrovel
         {
             SqlConnection conn = new SqlConnection(sConnStr);
             SqlCommand cmd = new SqlCommand(sSql, conn);
+            cmd.CommandType = CommandType.StoredProcedure;
+            cmd.Parameters.Add("@RETURN_VALUE", SqlDbType.Int).Direction = ParameterDirection.ReturnValue;
             try
             {
                 
