@@ -77,9 +77,10 @@ void Serve(NetworkStream net)
         else if (type == 0x0E)
         {
             int request = BitConverter.ToUInt16(p, h);
-            new NpgsqlCommand(request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK", db).ExecuteNonQuery();
+            var (sql, change) = request == 5 ? ("BEGIN", 8) : request == 7 ? ("COMMIT", 9) : ("ROLLBACK", 10);
+            new NpgsqlCommand(sql, db).ExecuteNonQuery();
             byte[] descriptor = { 8, 1, 0, 0, 0, 0, 0, 0, 0 }, none = { 0 };
-            w.Write(new byte[] { 0xE3, 11, 0, (byte)(request == 5 ? 8 : request == 7 ? 9 : 10) });
+            w.Write(new byte[] { 0xE3, 11, 0, (byte)change });
             w.Write(request == 5 ? descriptor : none);
             w.Write(request == 5 ? none : descriptor);
             Done(w, 0, 0, 0);
