@@ -28,7 +28,7 @@ namespace ClassLibraryIxrovel
             {
                 conn.Open();
                 cmd.Connection = conn;
-                cmd.CommandText = (string)sSql;
+                cmd.CommandText = sSql;
                 cmd.ExecuteNonQuery();
                 return true;
             }
