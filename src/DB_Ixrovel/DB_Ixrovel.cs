@@ -48,12 +48,10 @@ namespace ClassLibraryIxrovel
             //定义数据库联接 
             SqlConnection conn = new SqlConnection(sConnStr);
             SqlCommand cmd = new SqlCommand(sSql, conn);
-            int r;
             try
             {
                 conn.Open();
-                r = cmd.ExecuteNonQuery();
-                return r;
+                return cmd.ExecuteNonQuery();
             }
             catch (SqlException err)
             {
@@ -184,12 +182,10 @@ namespace ClassLibraryIxrovel
         {         
             SqlConnection conn = new SqlConnection(sConnStr);
             SqlCommand cmd = new SqlCommand(sSql,conn);
-            SqlDataReader dr;
             try 
             {
                 conn.Open(); 
-                dr = cmd.ExecuteReader(CommandBehavior.CloseConnection);
-                return dr;
+                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch(Exception err)
             {
