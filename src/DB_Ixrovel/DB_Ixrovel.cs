@@ -234,13 +234,12 @@ namespace ClassLibraryIxrovel
             conn.Open();
             tran = conn.BeginTransaction();
             cmd.Transaction = tran;
-            int i = 0;
             int r = 0;
 
             cmd.Connection = conn;
             try
             {
-                for (i = 0; i < sSql.Count; i++)
+                for (int i = 0; i < sSql.Count; i++)
                 {
                     cmd.CommandText = sSql[i].ToString();
                     r = cmd.ExecuteNonQuery();
