@@ -10,8 +10,8 @@ if [ ! -f $data/PG_VERSION ]; then
   install -d -o postgres $data
   runuser -u postgres -- $pg/initdb -A trust -U postgres $data >/dev/null
 fi
-runuser -u postgres -- $pg/pg_ctl status -D $data >/dev/null ||
-  runuser -u postgres -- $pg/pg_ctl start -w -D $data -l $data/log -o "-p 5439 -k /tmp -c listen_addresses=127.0.0.1"
+$pg/pg_isready -q -h 127.0.0.1 -p 5439 || { rm -f $data/postmaster.pid $data/.s.PGSQL.5439.lock
+  runuser -u postgres -- $pg/pg_ctl start -w -D $data -l $data/log -o "-p 5439 -k $data -c listen_addresses=127.0.0.1"; }
 psql -h 127.0.0.1 -p 5439 -U postgres -tAc "SELECT 1 FROM pg_database WHERE datname = 'ixrovel'" | grep -q 1 ||
   psql -h 127.0.0.1 -p 5439 -U postgres -c "CREATE DATABASE ixrovel"
 if ! (echo >/dev/tcp/127.0.0.1/1433) 2>/dev/null; then
